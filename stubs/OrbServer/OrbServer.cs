@@ -120,8 +120,8 @@ namespace Orb.Server
                 using var socket = await context.WebSockets.AcceptWebSocketAsync();
                 Session session = null;
                 try {
-                    for (string frame; (frame = await Receive(socket)) != null;) {
-                        var json = await Parse(new MemoryStream(Encoding.UTF8.GetBytes(frame)));
+                    for (Stream frame; (frame = await Receive(socket)) != null;) {
+                        var json = await Parse(frame);
                         var type = Text(json, "type");
                         if (session == null && type == "hello") {
                             if (!sessions.TryGetValue(Text(json, "token") ?? "", out session) ||
@@ -204,10 +204,10 @@ namespace Orb.Server
         }
 
         /// <summary>The next whole text message, or null once the peer closes.</summary>
-        private static async Task<string> Receive(WebSocket socket)
+        private static async Task<Stream> Receive(WebSocket socket)
         {
             var buffer = new byte[8192];
-            using var message = new MemoryStream();
+            var message = new MemoryStream();
             WebSocketReceiveResult result;
             do {
                 result = await socket.ReceiveAsync(buffer, CancellationToken.None);
@@ -216,7 +216,8 @@ namespace Orb.Server
                 }
                 message.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
-            return Encoding.UTF8.GetString(message.ToArray());
+            message.Position = 0;
+            return message;
         }
     }
 }
