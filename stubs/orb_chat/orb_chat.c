@@ -100,12 +100,12 @@ static void drop(orb_client *c)
         free(json);
     }
     free(c->channel);
+    c->channel = NULL;
 }
 
 void orb_disconnected(orb_client *c)
 {
     drop(c);
-    c->channel = NULL;
     c->state = IDLE;
     push(c, "disconnected", strdup("{}"));
 }
