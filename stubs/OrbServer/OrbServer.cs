@@ -73,22 +73,19 @@ namespace Orb.Server
                 return Results.Json(new { code, verificationPath = "/game-chat/approve/" + code });
             });
 
-            app.MapGet("/game-chat/approve/{code}", (string code) => {
+            // The player's page; its Approve button posts back to it.
+            app.MapMethods("/game-chat/approve/{code}", new[] { "GET", "POST" }, (HttpRequest request, string code) => {
                 if (!pairings.TryGetValue(code, out var pairing)) {
                     return Error(404, "unknown code");
+                }
+                if (HttpMethods.IsPost(request.Method)) {
+                    pairing.Approved = true;
+                    return Results.Content("<!DOCTYPE html><title>Orb chat</title><p>Approved.</p>", "text/html");
                 }
                 return Results.Content(
                     "<!DOCTYPE html><title>Orb chat</title><p>" + WebUtility.HtmlEncode(pairing.GameName) +
                     " asks to chat in " + WebUtility.HtmlEncode(pairing.ChannelId) +
                     ".</p><form method=\"post\"><button>Approve</button></form>", "text/html");
-            });
-
-            app.MapPost("/game-chat/approve/{code}", (string code) => {
-                if (!pairings.TryGetValue(code, out var pairing)) {
-                    return Error(404, "unknown code");
-                }
-                pairing.Approved = true;
-                return Results.Content("<!DOCTYPE html><title>Orb chat</title><p>Approved.</p>", "text/html");
             });
 
             app.MapPost("/api/game-chat/exchange", async (HttpRequest request) => {
