@@ -83,7 +83,7 @@ namespace Orb.Chat
         /// from 200. Any other status throws with the body's "error" field, and Native.Field throws
         /// its own error if that field can't be extracted.
         /// </summary>
-        private async Task<(System.Net.HttpStatusCode, string)> Post(
+        private async Task<(HttpStatusCode, string)> Post(
             string path, string body, CancellationToken cancellation)
         {
             using (var content = new StringContent(body, Encoding.UTF8, "application/json")) {
